@@ -2,6 +2,7 @@ using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using ObsaDex.Application.Common.Abstractions;
 using ObsaDex.Application.Contracts.Chat;
 using ObsaDex.Infrastructure.Persistence;
 using ObsaDex.Infrastructure.Services;

@@ -1,0 +1,6 @@
+namespace ObsaDex.Application.Common.Abstractions;
+
+public interface IUnitOfWork
+{
+    Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
+}
