@@ -49,10 +49,10 @@ public sealed class ChatProductSuggestService : IChatProductSuggestService
 
         if (terms.Count > 0)
         {
-            // Terms are matched against the lowercased name with culture-sensitive ToLower and no
-            // "đ"→"d" mapping, so a term stripped of "đ" only matches names spelled without it.
+            // Terms are matched against the name normalized as the terms are (ToLowerInvariant,
+            // "đ"→"d").
             var filtered = pool.Where(p =>
-                terms.Any(t => p.Name.ToLower().Contains(t))).ToList();
+                terms.Any(t => p.Name.ToLowerInvariant().Replace("đ", "d").Contains(t))).ToList();
             candidates = filtered.Select(p => (p.Id, p.Name, p.Price, p.ImageUrl)).ToList();
         }
         else if (userMessage.Contains("bút", StringComparison.OrdinalIgnoreCase)

@@ -145,6 +145,18 @@ public sealed class DatabaseJobTests : IDisposable
     }
 
     [Fact]
+    public async Task Suggestions_match_a_name_written_with_đ()
+    {
+        await AddProductAsync("Bút bi xanh");
+        var lamp = await AddProductAsync("Đèn học LED");
+        await AddProductAsync("Vở kẻ ngang");
+
+        var (_, products) = await Get<IChatProductSuggestService>().GetSuggestionsAsync("đèn học");
+
+        Assert.Equal(lamp, Assert.Single(products).Id);
+    }
+
+    [Fact]
     public async Task Suggestions_without_a_match_come_from_the_first_40_active_by_display_order()
     {
         for (var i = 0; i < 40; i++)
