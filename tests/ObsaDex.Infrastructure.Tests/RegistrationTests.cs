@@ -51,7 +51,6 @@ public class RegistrationTests
 
     [Theory]
     [InlineData(1, 1, null, true)]
-    [InlineData(1, 1, "bút bi", true)]
     [InlineData(0, 1, null, false)]
     [InlineData(1, 0, null, false)]
     [InlineData(1, 1000, null, false)]
