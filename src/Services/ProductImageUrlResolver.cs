@@ -22,7 +22,7 @@ public static class ProductImageUrlResolver
             return new Dictionary<int, string>();
 
         var rows = await db.ProductImages
-            .Where(pi => pi.ProductId != null && ids.Contains(pi.ProductId!.Value))
+            .Where(pi => pi.ProductId != null && ids.Contains(pi.ProductId.Value))
             .Select(pi => new { pi.ProductId, pi.Id, pi.IsMain, pi.ImageUrl })
             .ToListAsync(cancellationToken);
 
