@@ -16,8 +16,7 @@ public static class VietnamAddressSeeder
     {
         // Seeds only an empty table; any existing row skips the whole import, so a partial earlier
         // run is never topped up.
-        var any = await db.VietnamAddresses.AnyAsync(cancellationToken);
-        if (any)
+        if (await db.VietnamAddresses.AnyAsync(cancellationToken))
         {
             logger.LogInformation("VietnamAddresses đã có dữ liệu, bỏ qua seed.");
             return;

@@ -51,19 +51,18 @@ public sealed class ChatProductSuggestService : IChatProductSuggestService
         {
             // Terms are matched against the name normalized as the terms are (ToLowerInvariant,
             // "đ"→"d").
-            var filtered = pool.Where(p =>
-                terms.Any(t => p.Name.ToLowerInvariant().Replace("đ", "d").Contains(t))).ToList();
-            candidates = filtered.Select(p => (p.Id, p.Name, p.Price, p.ImageUrl)).ToList();
+            candidates = pool.Where(p =>
+                    terms.Any(t => p.Name.ToLowerInvariant().Replace("đ", "d").Contains(t)))
+                .Select(p => (p.Id, p.Name, p.Price, p.ImageUrl)).ToList();
         }
         else if (userMessage.Contains("bút", StringComparison.OrdinalIgnoreCase)
                  || userMessage.Contains("but", StringComparison.OrdinalIgnoreCase))
         {
-            var filtered = pool.Where(p =>
+            candidates = pool.Where(p =>
             {
                 var n = p.Name.ToLower();
                 return n.Contains("bút") || n.Contains("but");
-            }).ToList();
-            candidates = filtered.Select(p => (p.Id, p.Name, p.Price, p.ImageUrl)).ToList();
+            }).Select(p => (p.Id, p.Name, p.Price, p.ImageUrl)).ToList();
         }
         else
         {
